@@ -6,6 +6,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace MelvaLia.Viewer;
 
@@ -24,7 +25,7 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 12),
         };
         banner.Classes.Add("incoming");
-        banner.Bind(Visual.IsVisibleProperty, new Binding("HasIncoming"));
+        banner.Bind(Visual.IsVisibleProperty, new Binding("HasIncomingCall"));
 
         var grid = new Grid
         {
@@ -53,7 +54,7 @@ public partial class MainWindow : Window
         caption.Inlines!.Add(new Run("Входящий вызов:") { FontWeight = FontWeight.SemiBold });
         caption.Inlines.Add(" ");
         var from = new Run();
-        from.Bind(Run.TextProperty, new Binding("IncomingFrom"));
+        from.Bind(Run.TextProperty, new Binding("Name"));
         if (this.FindResource("Mono") is FontFamily mono)
             from.FontFamily = mono;
         caption.Inlines.Add(from);
@@ -66,7 +67,7 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(decline, 2);
         decline.Classes.Add("decline");
-        decline.Bind(Button.CommandProperty, new Binding("DeclineCommand"));
+        decline.Bind(Button.CommandProperty, new Binding("DeclineCallCommand"));
         grid.Children.Add(decline);
 
         var accept = new Button
@@ -75,7 +76,7 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(accept, 3);
         accept.Classes.Add("primary");
-        accept.Bind(Button.CommandProperty, new Binding("AcceptCommand"));
+        accept.Bind(Button.CommandProperty, new Binding("AcceptCallCommand"));
         grid.Children.Add(accept);
 
         return banner;

@@ -99,6 +99,21 @@ public partial class MainWindow : Window
     while (!usbMonitorStopping.IsCancellationRequested);
   }
 
+  // The window's code and GroupsView look these up by name, so they live at application level.
+  private static void AddThemeResources(IResourceDictionary resources)
+  {
+    resources["IconCamera"] = ViewerTheme.VideoIcon();
+    resources["IconMic"] = ViewerTheme.MicrophoneIcon();
+    resources["IconRecord"] = ViewerTheme.RecordIcon();
+    resources["IconPause"] = ViewerTheme.PauseIcon();
+    resources["IconPlay"] = ViewerTheme.PlayIcon();
+    resources["IconPhone"] = ViewerTheme.PhoneIcon();
+    resources["Accent"] = ViewerTheme.AccentBrush();
+    resources["Muted"] = ViewerTheme.MutedTextBrush();
+    resources["Line"] = ViewerTheme.PanelBrush();
+    resources["Mono"] = ViewerTheme.MonoFont();
+  }
+
   private static class ViewerTheme
   {
     public static SolidColorBrush AccentBrush()

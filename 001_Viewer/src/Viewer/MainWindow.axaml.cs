@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -25,7 +26,13 @@ public partial class MainWindow : Window
 
     public MainWindow()
     {
+        AddThemeResources(Application.Current!.Resources);
         InitializeComponent();
+        CameraGrid.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
+        CameraGrid.ItemTemplate = CameraCardTemplate;
+        IncomingHost.Child = BuildIncomingBanner();
+        RecordingList.ItemTemplate = new FuncDataTemplate<RecordingGroup>((_, _) => (Control)XamlClosure_2.Build_21(null!));
+        AlarmList.ItemTemplate = new FuncDataTemplate<AlarmGroup>((_, _) => BuildRecordingGroup());
         TalkButton.AddHandler(PointerPressedEvent, (_, e) =>
         {
             if (!e.GetCurrentPoint(TalkButton).Properties.IsLeftButtonPressed)

@@ -12,6 +12,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
+using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using SkiaSharp;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -55,7 +56,7 @@ public partial class MainWindow : Window
         titles.Children.Add(title);
 
         var subtitle = new TextBlock();
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Status"));
         subtitle.Classes.Add("muted");
         subtitle.Classes.Add("small");
         titles.Children.Add(subtitle);
@@ -75,17 +76,17 @@ public partial class MainWindow : Window
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(5, 1, 5, 1)
         };
-        alarmBadge.Bind(Visual.IsVisibleProperty, new Binding("HasAlarms"));
+        alarmBadge.Bind(Visual.IsVisibleProperty, new Binding("HasUnseen"));
         details.Children.Add(alarmBadge);
 
         var alarmCount = new TextBlock();
-        alarmCount.Bind(TextBlock.TextProperty, new Binding("AlarmCountText"));
+        alarmCount.Bind(TextBlock.TextProperty, new Binding("UnseenLabel"));
         alarmCount.Foreground = new ImmutableSolidColorBrush(0xFFFF8984u);
         alarmCount.FontSize = 11;
         alarmBadge.Child = alarmCount;
 
         var duration = new TextBlock();
-        duration.Bind(TextBlock.TextProperty, new Binding("DurationText"));
+        duration.Bind(TextBlock.TextProperty, new Binding("TotalLabel"));
         duration.Classes.Add("muted");
         duration.Classes.Add("small");
         details.Children.Add(duration);
@@ -96,13 +97,13 @@ public partial class MainWindow : Window
         };
         Grid.SetColumn(chevron, 2);
         chevron.Classes.Add("groupChevron");
-        chevron.BindClass("expanded", new Binding("IsExpanded"), null);
+        chevron.BindClass("expanded", new Binding("Expanded"), null);
         chevron.FontSize = 18;
         chevron.VerticalAlignment = VerticalAlignment.Center;
         headerGrid.Children.Add(chevron);
 
         var body = new Border();
-        body.Bind(Layoutable.HeightProperty, new Binding("BodyHeight"));
+        body.Bind(Layoutable.HeightProperty, new Binding("ExpandedHeight"));
         body.ClipToBounds = true;
         body.Transitions = new Transitions
         {
@@ -122,9 +123,9 @@ public partial class MainWindow : Window
         body.Child = scroller;
 
         var alarms = new ItemsControl();
-        alarms.Bind(ItemsControl.ItemsSourceProperty, new Binding("Alarms"));
+        alarms.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
         alarms.HorizontalAlignment = HorizontalAlignment.Stretch;
-        alarms.ItemTemplate = new FuncDataTemplate<AlarmEntry>((_, _) => BuildAlarmEntry());
+        alarms.ItemTemplate = new FuncDataTemplate<AlarmEntry>((_, _) => (Control)BuildAlarmEntry(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)));
         scroller.Content = alarms;
 
         return root;

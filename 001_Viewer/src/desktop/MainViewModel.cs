@@ -109,11 +109,12 @@ public sealed class MainViewModel : Observable
     private CancellationTokenSource? talkCancellation;
     private string activeAddress="";
     private bool wifiReady;
-    public async Task PauseAutomaticUsbAsync()
+    public async Task<bool> PauseAutomaticUsbAsync()
     {
+        resumeUsb|=wifiReady;
         wifiReady=false;
         Changed(nameof(WifiReady));
-        await usbGate.WaitAsync();
+        if(!await usbGate.WaitAsync(TimeSpan.FromSeconds(5))) return false;
         try
         {
             usbCancellation?.Cancel();
@@ -122,8 +123,18 @@ public sealed class MainViewModel : Observable
             usbCancellation=null;
             activeNetworks="";
             UsbStatus="Автонастройка остановлена. Для её запуска нажмите «Настроить A11».";
+            return true;
         }
         finally { usbGate.Release(); }
+    }
+    private bool resumeUsb;
+    public async Task ResumeAutomaticUsbAsync()
+    {
+        if(!resumeUsb||closing) return;
+        resumeUsb=false;
+        wifiReady=true;Changed(nameof(WifiReady));
+        activeNetworks="";
+        await UpdateUsbAsync(ServerProcess.LocalAddresses().Order(StringComparer.Ordinal).ToArray());
     }
     public MainViewModel():this(null,null,null,null)
     {

@@ -2,6 +2,24 @@ using System.Runtime.InteropServices;
 
 namespace MelvaLia.Usb;
 
+static class Program
+{
+    static int Main()
+    {
+        try
+        {
+            SettingsChecks.Run();
+            Console.WriteLine("Проверки настроек USB пройдены.");
+            return 0;
+        }
+        catch (Exception error)
+        {
+            Console.Error.WriteLine("Проверка настроек USB не пройдена: " + error.Message);
+            return 1;
+        }
+    }
+}
+
 static class SettingsChecks
 {
     public static void Run()

@@ -4,10 +4,10 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using Shapes = Avalonia.Controls.Shapes;
 
 namespace MelvaLia.Viewer;
@@ -16,7 +16,7 @@ public partial class MainWindow : Window
 {
     private IDataTemplate? _cameraCardTemplate;
 
-    public MainWindow(MainWindowViewModel viewModel)
+    public MainWindow(MainViewModel viewModel)
     {
         InitializeComponent();
         Resources["IconPading"] = Resources["IconSend"];
@@ -26,44 +26,11 @@ public partial class MainWindow : Window
     public IDataTemplate CameraCardTemplate =>
         _cameraCardTemplate ??= new FuncDataTemplate<object>((_, _) => BuildCameraCard(), true);
 
-    private async void OnPickFile(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MainWindowViewModel viewModel)
-        {
-            return;
-        }
-
-        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
-        {
-            Title = "Выберите файл для передачи",
-            AllowMultiple = false
-        });
-
-        if (files.Count == 0)
-        {
-            return;
-        }
-
-        var path = files[0].TryGetLocalPath();
-        if (!string.IsNullOrWhiteSpace(path))
-        {
-            viewModel.SetSelectedFile(path);
-        }
-    }
-
-    private void OnOpenCamera(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is MainWindowViewModel viewModel)
-        {
-            viewModel.SelectLeftCamera();
-        }
-    }
-
     protected override void OnClosed(System.EventArgs e)
     {
-        if (DataContext is MainWindowViewModel viewModel)
+        if (DataContext is MainViewModel viewModel)
         {
-            _ = viewModel.OnViewerClosedAsync();
+            _ = viewModel.CloseAsync();
         }
 
         base.OnClosed(e);
@@ -272,17 +239,17 @@ public partial class MainWindow : Window
             Content = recordIcon
         };
         Grid.SetColumn(recordButton, 1);
-        recordButton.BindClass("recording", new Binding("IsRecording"), null!);
+        recordButton.BindClass("recording", new Binding("Recording"), null!);
         recordButton.Bind(Button.CommandProperty, new Binding("ToggleRecordingCommand"));
         recordButton.Bind(InputElement.IsEnabledProperty, new Binding("CanRecord"));
         recordButton.Bind(ToolTip.TipProperty, new Binding("RecordingHint"));
         recordButton.Bind(AutomationProperties.NameProperty, new Binding("RecordingHint"));
 
         var pauseIcon = CreateIcon("fill", "IconPause");
-        pauseIcon.Bind(Visual.IsVisibleProperty, new Binding("!IsPaused"));
+        pauseIcon.Bind(Visual.IsVisibleProperty, new Binding("!Paused"));
 
         var playIcon = CreateIcon("fill", "IconPlay");
-        playIcon.Bind(Visual.IsVisibleProperty, new Binding("IsPaused"));
+        playIcon.Bind(Visual.IsVisibleProperty, new Binding("Paused"));
 
         var pauseButton = new Button
         {

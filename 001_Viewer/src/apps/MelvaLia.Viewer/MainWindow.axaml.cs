@@ -1,4 +1,5 @@
 using System;
+using Avalonia;
 using Avalonia.Animation;
 using Avalonia.Animation.Easings;
 using Avalonia.Controls;
@@ -41,7 +42,7 @@ public partial class MainWindow : Window
             var summary = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             headerGrid.Children.Add(summary);
             Grid.SetColumn(summary, 1);
-            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("CountLabel"));
             summary.Classes.Add("muted");
             summary.Classes.Add("small");
 
@@ -54,11 +55,11 @@ public partial class MainWindow : Window
             headerGrid.Children.Add(chevron);
             Grid.SetColumn(chevron, 2);
             chevron.Classes.Add("groupChevron");
-            chevron.BindClass("expanded", new Binding("IsExpanded"), null);
+            chevron.BindClass("expanded", new Binding("Expanded"), null);
 
             var body = new Border { ClipToBounds = true };
             group.Children.Add(body);
-            body.Bind(Layoutable.HeightProperty, new Binding("ContentHeight"));
+            body.Bind(Layoutable.HeightProperty, new Binding("ExpandedHeight"));
             body.Transitions = new Transitions
             {
                 new DoubleTransition
@@ -85,7 +86,7 @@ public partial class MainWindow : Window
             var entry = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
             entry.Classes.Add("recordingEntry");
             entry.BindClass("selected", new Binding("IsSelected"), null);
-            entry.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+            entry.Bind(Button.CommandProperty, new Binding("OpenCommand"));
 
             var label = new TextBlock
             {
@@ -93,7 +94,7 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Center
             };
             entry.Content = label;
-            label.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+            label.Bind(TextBlock.TextProperty, new Binding("Details"));
 
             return entry;
         }

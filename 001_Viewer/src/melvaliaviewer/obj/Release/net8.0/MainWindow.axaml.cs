@@ -12,12 +12,12 @@ namespace MelvaLia.Viewer;
 
 public partial class MainWindow : Avalonia.Controls.Window
 {
-    private static object BuildRecordingEntry(IServiceProvider provider)
+    private static object BuildAlarmEntry(IServiceProvider provider)
     {
         var button = new Button();
         button.Classes.Add("recordingEntry");
-        button.BindClass("selected", new Binding("Selected"), null);
-        button.Bind(Button.CommandProperty, new Binding("ActiveCommand"));
+        button.BindClass("selected", new Binding("IsSelected"), null);
+        button.Bind(Button.CommandProperty, new Binding("OpenCommand"));
         button.HorizontalAlignment = HorizontalAlignment.Stretch;
         button.Height = 56;
 
@@ -46,7 +46,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             Background = new ImmutableSolidColorBrush(0xFF302C32),
             CornerRadius = new CornerRadius(7),
         };
-        idleBadge.Bind(Visual.IsVisibleProperty, new Binding("!IsRunning"));
+        idleBadge.Bind(Visual.IsVisibleProperty, new Binding("!IsDownloading"));
         icon.Children.Add(idleBadge);
 
         var idleMark = new TextBlock
@@ -57,7 +57,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        idleMark.Bind(TextBlock.ForegroundProperty, new Binding("AccentBrush"));
+        idleMark.Bind(TextBlock.ForegroundProperty, new Binding("SeverityBrush"));
         idleBadge.Child = idleMark;
 
         var runningBadge = new Border
@@ -65,7 +65,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             Background = new ImmutableSolidColorBrush(0xFF4B3A21),
             CornerRadius = new CornerRadius(7),
         };
-        runningBadge.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
+        runningBadge.Bind(Visual.IsVisibleProperty, new Binding("IsDownloading"));
         icon.Children.Add(runningBadge);
 
         runningBadge.Child = new TextBlock
@@ -89,11 +89,11 @@ public partial class MainWindow : Avalonia.Controls.Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        cameraLabel.Bind(TextBlock.TextProperty, new Binding("CameraLabel"));
+        cameraLabel.Bind(TextBlock.TextProperty, new Binding("Title"));
         details.Children.Add(cameraLabel);
 
         var modeStatus = new TextBlock();
-        modeStatus.Bind(TextBlock.TextProperty, new Binding("ModeStatus"));
+        modeStatus.Bind(TextBlock.TextProperty, new Binding("Details"));
         modeStatus.Classes.Add("muted");
         modeStatus.Classes.Add("small");
         details.Children.Add(modeStatus);
@@ -108,11 +108,11 @@ public partial class MainWindow : Avalonia.Controls.Window
         layout.Children.Add(status);
 
         var resolution = new TextBlock();
-        resolution.Bind(TextBlock.TextProperty, new Binding("ResolutionLabel"));
+        resolution.Bind(TextBlock.TextProperty, new Binding("ProgressLabel"));
         var accent = new StaticResourceExtension("Accent").ProvideValue(provider);
         resolution.SetValue(TextBlock.ForegroundProperty, accent);
         resolution.Classes.Add("small");
-        resolution.Bind(Visual.IsVisibleProperty, new Binding("IsRunning"));
+        resolution.Bind(Visual.IsVisibleProperty, new Binding("IsDownloading"));
         status.Children.Add(resolution);
 
         var stoppedMark = new TextBlock
@@ -121,7 +121,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         };
         stoppedMark.Classes.Add("muted");
         stoppedMark.Classes.Add("small");
-        stoppedMark.Bind(Visual.IsVisibleProperty, new Binding("IsStopped"));
+        stoppedMark.Bind(Visual.IsVisibleProperty, new Binding("HasClip"));
         status.Children.Add(stoppedMark);
 
         var recordingDot = new Ellipse
@@ -130,7 +130,7 @@ public partial class MainWindow : Avalonia.Controls.Window
             Height = 6,
             Fill = new ImmutableSolidColorBrush(0xFFFF5A52),
         };
-        recordingDot.Bind(Visual.IsVisibleProperty, new Binding("IsRecording"));
+        recordingDot.Bind(Visual.IsVisibleProperty, new Binding("Unseen"));
         recordingDot.VerticalAlignment = VerticalAlignment.Center;
         status.Children.Add(recordingDot);
 

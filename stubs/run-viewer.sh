@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Builds MelvaLia Viewer and the stand-ins, lays them out beside the viewer as the real files would be,
+# and starts it. State files of the stand-ins live in $MELVALIA_STATE (default stubs/state). Arguments go to the viewer.
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+make -s -C "$root/stubs"
+dotnet build "$root/001_Viewer/MelvaLia.Viewer.csproj" -c Release -nologo -v q
+app="$root/001_Viewer/bin/Release/net8.0"
+cp -a "$root"/stubs/out/{melvalia-server.exe,winmm.dll,cfgmgr32.dll,ffmpeg.exe} "$app/"
+cp -a "$root"/stubs/out/{libusbctrl.dll,cfgmgr32.dll} "$app/usb/"
+state=$(mkdir -p "${MELVALIA_STATE:-$root/stubs/state}" && cd "${MELVALIA_STATE:-$root/stubs/state}" && pwd)
+export MELVALIA_SERVER_STATE="$state/melvalia-server.json" MELVALIA_WINMM_OUT="$state/winmm-out.pcm" \
+  MELVALIA_USB_DEVICES="$state/usb-devices.txt" MELVALIA_A11_MEMORY="$state/a11-memory.bin"
+exec "$app/MelvaLia.Viewer" "$@"
