@@ -29,7 +29,7 @@ public sealed class StandIns : IDisposable
         Environment.SetEnvironmentVariable("MELVALIA_SERVER_STATE", Path.Combine(Folder, "melvalia-server.json"));
         Environment.SetEnvironmentVariable("MELVALIA_USB_DEVICES", Devices);
         Environment.SetEnvironmentVariable("MELVALIA_A11_MEMORY", Memory);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Folder, "data")).FullName);
         File.WriteAllText(Devices, "");
     }
 
