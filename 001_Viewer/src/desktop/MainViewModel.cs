@@ -132,9 +132,13 @@ public sealed class MainViewModel : Observable
     {
         if(!resumeUsb||closing) return;
         resumeUsb=false;
+        await StartAutomaticUsbAsync();
+    }
+    private Task StartAutomaticUsbAsync()
+    {
         wifiReady=true;Changed(nameof(WifiReady));
         activeNetworks="";
-        await UpdateUsbAsync(ServerProcess.LocalAddresses().Order(StringComparer.Ordinal).ToArray());
+        return UpdateUsbAsync(ServerProcess.LocalAddresses().Order(StringComparer.Ordinal).ToArray());
     }
     public MainViewModel():this(null,null,null,null)
     {
@@ -187,9 +191,7 @@ public sealed class MainViewModel : Observable
         {
             if(string.IsNullOrWhiteSpace(WifiSsid)||WifiPassword.Length<8)
                 throw new ArgumentException("Введите имя Wi-Fi и пароль длиной не менее 8 символов.");
-            wifiReady=true;Changed(nameof(WifiReady));
-            activeNetworks="";
-            await UpdateUsbAsync(ServerProcess.LocalAddresses().Order(StringComparer.Ordinal).ToArray());
+            await StartAutomaticUsbAsync();
         },ShowError);
         EndCallCommand=new AsyncCommand(()=>
         {
