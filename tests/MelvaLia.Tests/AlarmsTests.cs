@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Net;
 using Avalonia.Headless.XUnit;
 using MelvaLia.Viewer;
+using SkiaSharp;
 using Xunit;
 using static MelvaLia.Tests.StandIns;
 
@@ -77,6 +79,34 @@ public sealed class AlarmsTests : IDisposable
         Assert.False(alarms.ClipExpanded);
         Assert.Null(alarms.ClipPlayer.Selected);
         Assert.Equal("Ожидаем завершения записи на регистраторе…", alarms.ClipStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task MapMarksTheAlarmPointOnItsTile()
+    {
+        using var tiles = new HttpListener { Prefixes = { "http://127.0.0.1:8331/" } };
+        tiles.Start();
+        Environment.SetEnvironmentVariable("MELVALIA_MAP_TILES", "http://127.0.0.1:8331/{z}/{x}/{y}.png");
+        string? asked = null;
+        _ = Task.Run(async () =>
+        {
+            var context = await tiles.GetContextAsync();
+            asked = context.Request.Url!.AbsolutePath;
+            using var tile = new SKBitmap(256, 256);
+            tile.Erase(SKColors.White);
+            using var png = tile.Encode(SKEncodedImageFormat.Png, 100);
+            await context.Response.OutputStream.WriteAsync(png.ToArray());
+            context.Response.Close();
+        });
+        alarms.Update([Alarm("sos", "A", "emergency", 1, true) with { Latitude = 55.75, Longitude = 37.61 }], ["A"]);
+        Entry("sos").OpenCommand.Execute(null);
+        await Until(() => alarms.MapFrame is not null, "карта");
+        Assert.Equal("/16/39614/20488.png", asked);
+        using var saved = new MemoryStream();
+        alarms.MapFrame!.Save(saved);
+        saved.Position = 0;
+        using var map = SKBitmap.Decode(saved);
+        Assert.Equal(SKColors.Red, map.GetPixel(177, 153));
     }
 
     [Fact]

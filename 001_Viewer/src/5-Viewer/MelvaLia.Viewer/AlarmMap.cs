@@ -7,6 +7,7 @@ namespace MelvaLia.Viewer;
 public static class AlarmMap
 {
     private const int Zoom = 16;
+    private static readonly string tileAddress = Environment.GetEnvironmentVariable("MELVALIA_MAP_TILES") is { Length: > 0 } setting ? setting : "https://tile.openstreetmap.org/{z}/{x}/{y}.png";
     private static readonly HttpClient client = new() { Timeout = TimeSpan.FromSeconds(10), DefaultRequestHeaders = { { "User-Agent", "MelvaLiaViewer/1.0" } } };
 
     public static async Task<Bitmap?> RenderAsync(double latitude, double longitude, CancellationToken token)
@@ -16,7 +17,7 @@ public static class AlarmMap
         var x = (longitude + 180) / 360 * tiles;
         var y = (1 - Math.Log(Math.Tan(radians) + 1 / Math.Cos(radians)) / Math.PI) / 2 * tiles;
         byte[] tile;
-        try { tile = await client.GetByteArrayAsync($"https://tile.openstreetmap.org/{Zoom}/{(int)x}/{(int)y}.png", token); }
+        try { tile = await client.GetByteArrayAsync(tileAddress.Replace("{z}", $"{Zoom}").Replace("{x}", $"{(int)x}").Replace("{y}", $"{(int)y}"), token); }
         catch (HttpRequestException) { return null; }
         catch (TaskCanceledException) when (!token.IsCancellationRequested) { return null; }
         using var map = SKBitmap.Decode(tile);
