@@ -1,5 +1,10 @@
+using System.Diagnostics;
 using System.Net.Sockets;
+using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using MelvaLia.Viewer;
 using static MelvaLia.Tests.StandIns;
 using Xunit;
@@ -33,6 +38,29 @@ public sealed class CameraTests : IAsyncLifetime
         Assert.Equal("Сервер остановлен", viewer.Status);
         using var probe = new TcpClient();
         await Assert.ThrowsAsync<SocketException>(() => probe.ConnectAsync("127.0.0.1", 8310));
+    }
+
+    [AvaloniaFact]
+    public async Task SecondStartLeavesTheRunningServer()
+    {
+        using var server = new ServerProcess();
+        var host = ServerProcess.LocalAddresses()[0];
+        await server.StartAsync(host, CancellationToken.None);
+        var again = await Assert.ThrowsAsync<InvalidOperationException>(() => server.StartAsync(host, CancellationToken.None));
+        Assert.Equal("Сервер уже запущен.", again.Message);
+        Assert.False(server.HasExited);
+        Assert.NotNull(await server.GroupsAsync(CancellationToken.None));
+        await server.StopAsync();
+    }
+
+    [AvaloniaFact]
+    public async Task ServerExitInTheGridRestartsTheServer()
+    {
+        standIns.ThreeCameras(new { group = 1, file = standIns.Put("group.pcm", Tone(1, 880)) });
+        await StartAsync();
+        Process.Start("pkill", ["-P", Environment.ProcessId.ToString(), "-f", "melvalia-server"])!.WaitForExit();
+        await Until(() => viewer.CountLabel != "2 из 3 в сети", "остановка сервера");
+        await Until(() => viewer.CountLabel == "2 из 3 в сети" && viewer.Status.StartsWith("Сервер работает"), "перезапуск сервера");
     }
 
     [AvaloniaFact]
@@ -72,6 +100,29 @@ public sealed class CameraTests : IAsyncLifetime
         Assert.Single(standIns.Talk("talk-A11-0001"));
         viewer.BackCommand.Execute(null);
         Assert.True(viewer.IsGrid);
+    }
+
+    [AvaloniaFact]
+    public async Task OpenedCameraMovesFromItsTileTowardsTheLargeView()
+    {
+        standIns.ThreeCameras();
+        var window = new MainWindow { DataContext = viewer, Width = 1400, Height = 900 };
+        window.Show();
+        Button? Tile() => window.GetVisualDescendants().OfType<Button>().SingleOrDefault(button => button.Classes.Contains("video") && button.DataContext is CameraViewModel { Id: "A11-0002" });
+        await Until(() => viewer.CountLabel == "2 из 3 в сети" && Tile() is not null, "камеры");
+        var layer = window.FindControl<Canvas>("CameraTransitionLayer")!;
+        var frame = window.FindControl<Border>("CameraTransitionFrame")!;
+        var from = Tile()!.TranslatePoint(default, layer)!.Value;
+        Tile()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(frame.IsVisible);
+        await Until(() =>
+        {
+            Assert.InRange(frame.TranslatePoint(default, layer)!.Value.X, 0, from.X + 1);
+            return !frame.IsVisible;
+        }, "переход");
+        Assert.Equal("A11-0002", viewer.SelectedCamera?.Id);
+        await viewer.CloseAsync();
+        window.Close();
     }
 
     [AvaloniaFact]

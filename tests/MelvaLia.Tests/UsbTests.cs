@@ -1,5 +1,7 @@
 using System.Text;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using MelvaLia.Usb;
 using MelvaLia.Viewer;
 using Xunit;
@@ -87,6 +89,37 @@ public sealed class UsbTests : IDisposable
             await Until(() => viewer.UsbStatus.StartsWith("Подключите A11"), "возобновление");
         }
         finally { await viewer.CloseAsync(); }
+    }
+
+    [AvaloniaFact]
+    public async Task UsbSettingsStayClosedWhileAutomaticSetupCannotPause()
+    {
+        standIns.ThreeCameras();
+        Plug();
+        var release = new TaskCompletionSource();
+        var viewer = new MainViewModel(null, async (_, status, _) => { status("Настройка A11…"); await release.Task; });
+        var window = new MainWindow { DataContext = viewer };
+        var settings = window.FindControl<Button>("UsbSettingsButton")!;
+        try
+        {
+            window.Show();
+            await Until(() => viewer.Status.StartsWith("Сервер работает") && settings.IsEnabled, "сервер и A11");
+            viewer.WifiSsid = "Fieldnet";
+            viewer.WifiPassword = "12345678";
+            viewer.WifiCommand.Execute(null);
+            await Until(() => viewer.UsbStatus == "Настройка A11…", "автонастройка");
+            var held = viewer.PauseAutomaticUsbAsync();
+            settings.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => window.FindControl<TextBlock>("UsbConnectionText")!.Text == "Автонастройка USB ещё занята регистратором. Повторно откройте настройки.", "отказ");
+            release.SetResult();
+            Assert.True(await held);
+        }
+        finally
+        {
+            release.TrySetResult();
+            await viewer.CloseAsync();
+            window.Close();
+        }
     }
 
     public void Dispose() => standIns.Dispose();

@@ -185,8 +185,8 @@ public partial class MainWindow : Window
                 var height = from.Height + (to.Height - from.Height) * progress;
                 var scaleX = width / from.Width;
                 var scaleY = height / from.Height;
-                var x = from.X + (to.X - from.X) * progress;
-                var y = from.Y + (to.Y - from.Y) * progress;
+                var x = (to.X - from.X) * progress;
+                var y = (to.Y - from.Y) * progress;
                 cameraTransform.Matrix = Matrix.CreateScale(scaleX, scaleY) * Matrix.CreateTranslation(x, y);
                 RequestAnimationFrame(Frame);
                 return;
@@ -406,7 +406,11 @@ public partial class MainWindow : Window
         var revision = usbConnection.Revision;
         try
         {
-            await vm.PauseAutomaticUsbAsync();
+            if (!await vm.PauseAutomaticUsbAsync())
+            {
+                UsbConnectionText.Text = "Автонастройка USB ещё занята регистратором. Повторно откройте настройки.";
+                return;
+            }
             var devices = await Task.Run(() => UsbDevices.Find("0001"));
             if (revision != usbConnection.Revision || devices is not [ var selected ]
                     || selected != device)

@@ -441,11 +441,13 @@ public sealed class MainViewModel : Observable
         }
         catch(OperationCanceledException) when(!lifetime.IsCancellationRequested)
         {
+            if(running) await StopAsync();
             Status="Не удалось запустить сервер";
             throw new TimeoutException("Сервер не ответил за 12 секунд. "+server.LastLog);
         }
         catch
         {
+            if(running) await StopAsync();
             Status="Не удалось запустить сервер";
             throw;
         }
@@ -531,7 +533,7 @@ public sealed class MainViewModel : Observable
                     Error=exception.Message;
                     if(server.HasExited)
                     {
-                        polling?.Cancel();
+                        polling?.Cancel();groupsAudioCancellation=null;
                         running=false;
                         Status="Сервер завершился";
                         foreach(CameraViewModel camera in Cameras)

@@ -107,7 +107,7 @@ public sealed class UsbSettingsWindow : Window
     private async Task SaveAsync()
     {
         if (section is null) return;
-        var changed = editors.Where(editor => editor.Value() != values[editor.Key]).ToDictionary(editor => editor.Key, editor => editor.Value());
+        var changed = editors.Where(editor => editor.Value() != values.GetValueOrDefault(editor.Key, "")).ToDictionary(editor => editor.Key, editor => editor.Value());
         if (changed.Count == 0) { status.Text = "Изменений нет."; return; }
         var saved = section;
         await RunAsync(async () =>

@@ -51,9 +51,9 @@ public sealed class ServerProcess : IDisposable
     {
         if (!IsUsableIPv4(host) || !LocalAddresses().Contains(host)) throw new InvalidOperationException("Адрес локальной сети больше недоступен.");
         await lifecycle.WaitAsync(token);
+        if (process is not null) { lifecycle.Release(); throw new InvalidOperationException("Сервер уже запущен."); }
         try
         {
-            if (process is not null) throw new InvalidOperationException("Сервер уже запущен.");
             var exe = Path.Combine(AppContext.BaseDirectory, "melvalia-server.exe");
             if (!File.Exists(exe)) throw new FileNotFoundException("Рядом с приложением отсутствует melvalia-server.exe.");
             var ffmpeg = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
