@@ -4,8 +4,8 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 make -s -C "$root/stubs"
-dotnet build "$root/001_Viewer/MelvaLia.Viewer.csproj" -c Release -nologo -v q
-app="$root/001_Viewer/bin/Release/net8.0"
+dotnet build "$root/src/MelvaLia.Viewer/MelvaLia.Viewer.csproj" -c Release -nologo -v q
+app="$root/src/MelvaLia.Viewer/bin/Release/net8.0"
 cp -a "$root"/stubs/out/{melvalia-server.exe,winmm.dll,cfgmgr32.dll,ffmpeg.exe} "$app/"
 cp -a "$root"/stubs/out/{libusbctrl.dll,cfgmgr32.dll} "$app/usb/"
 state=$(mkdir -p "${MELVALIA_STATE:-$root/stubs/state}" && cd "${MELVALIA_STATE:-$root/stubs/state}" && pwd)
