@@ -41,15 +41,15 @@ public partial class MainWindow : Avalonia.Controls.Window
         };
         layout.Children.Add(icon);
 
-        var idleBadge = new Border
+        var severityBadge = new Border
         {
             Background = new ImmutableSolidColorBrush(0xFF302C32),
             CornerRadius = new CornerRadius(7),
         };
-        idleBadge.Bind(Visual.IsVisibleProperty, new Binding("!IsDownloading"));
-        icon.Children.Add(idleBadge);
+        severityBadge.Bind(Visual.IsVisibleProperty, new Binding("!IsDownloading"));
+        icon.Children.Add(severityBadge);
 
-        var idleMark = new TextBlock
+        var severityMark = new TextBlock
         {
             Text = "!",
             FontSize = 16,
@@ -57,18 +57,18 @@ public partial class MainWindow : Avalonia.Controls.Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        idleMark.Bind(TextBlock.ForegroundProperty, new Binding("SeverityBrush"));
-        idleBadge.Child = idleMark;
+        severityMark.Bind(TextBlock.ForegroundProperty, new Binding("SeverityBrush"));
+        severityBadge.Child = severityMark;
 
-        var runningBadge = new Border
+        var downloadingBadge = new Border
         {
             Background = new ImmutableSolidColorBrush(0xFF4B3A21),
             CornerRadius = new CornerRadius(7),
         };
-        runningBadge.Bind(Visual.IsVisibleProperty, new Binding("IsDownloading"));
-        icon.Children.Add(runningBadge);
+        downloadingBadge.Bind(Visual.IsVisibleProperty, new Binding("IsDownloading"));
+        icon.Children.Add(downloadingBadge);
 
-        runningBadge.Child = new TextBlock
+        downloadingBadge.Child = new TextBlock
         {
             Text = "↓",
             Foreground = new ImmutableSolidColorBrush(0xFFF5B942),
@@ -84,19 +84,19 @@ public partial class MainWindow : Avalonia.Controls.Window
         Grid.SetColumn(details, 1);
         layout.Children.Add(details);
 
-        var cameraLabel = new TextBlock
+        var title = new TextBlock
         {
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        cameraLabel.Bind(TextBlock.TextProperty, new Binding("Title"));
-        details.Children.Add(cameraLabel);
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        details.Children.Add(title);
 
-        var modeStatus = new TextBlock();
-        modeStatus.Bind(TextBlock.TextProperty, new Binding("Details"));
-        modeStatus.Classes.Add("muted");
-        modeStatus.Classes.Add("small");
-        details.Children.Add(modeStatus);
+        var time = new TextBlock();
+        time.Bind(TextBlock.TextProperty, new Binding("Details"));
+        time.Classes.Add("muted");
+        time.Classes.Add("small");
+        details.Children.Add(time);
 
         var status = new StackPanel
         {
@@ -107,32 +107,32 @@ public partial class MainWindow : Avalonia.Controls.Window
         Grid.SetColumn(status, 2);
         layout.Children.Add(status);
 
-        var resolution = new TextBlock();
-        resolution.Bind(TextBlock.TextProperty, new Binding("ProgressLabel"));
+        var progress = new TextBlock();
+        progress.Bind(TextBlock.TextProperty, new Binding("ProgressLabel"));
         var accent = new StaticResourceExtension("Accent").ProvideValue(provider);
-        resolution.SetValue(TextBlock.ForegroundProperty, accent);
-        resolution.Classes.Add("small");
-        resolution.Bind(Visual.IsVisibleProperty, new Binding("IsDownloading"));
-        status.Children.Add(resolution);
+        progress.SetValue(TextBlock.ForegroundProperty, accent);
+        progress.Classes.Add("small");
+        progress.Bind(Visual.IsVisibleProperty, new Binding("IsDownloading"));
+        status.Children.Add(progress);
 
-        var stoppedMark = new TextBlock
+        var clipMark = new TextBlock
         {
             Text = "▣",
         };
-        stoppedMark.Classes.Add("muted");
-        stoppedMark.Classes.Add("small");
-        stoppedMark.Bind(Visual.IsVisibleProperty, new Binding("HasClip"));
-        status.Children.Add(stoppedMark);
+        clipMark.Classes.Add("muted");
+        clipMark.Classes.Add("small");
+        clipMark.Bind(Visual.IsVisibleProperty, new Binding("HasClip"));
+        status.Children.Add(clipMark);
 
-        var recordingDot = new Ellipse
+        var unseenDot = new Ellipse
         {
             Width = 6,
             Height = 6,
             Fill = new ImmutableSolidColorBrush(0xFFFF5A52),
         };
-        recordingDot.Bind(Visual.IsVisibleProperty, new Binding("Unseen"));
-        recordingDot.VerticalAlignment = VerticalAlignment.Center;
-        status.Children.Add(recordingDot);
+        unseenDot.Bind(Visual.IsVisibleProperty, new Binding("Unseen"));
+        unseenDot.VerticalAlignment = VerticalAlignment.Center;
+        status.Children.Add(unseenDot);
 
         return button;
     }

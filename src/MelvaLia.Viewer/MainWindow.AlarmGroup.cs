@@ -23,7 +23,7 @@ namespace MelvaLia.Viewer;
 
 public partial class MainWindow : Window
 {
-    private static Control BuildRecordingGroup()
+    private static Control BuildAlarmGroup()
     {
         var root = new StackPanel
         {
@@ -70,26 +70,26 @@ public partial class MainWindow : Window
         Grid.SetColumn(details, 1);
         headerGrid.Children.Add(details);
 
-        var alarmBadge = new Border
+        var unseenBadge = new Border
         {
             Background = new ImmutableSolidColorBrush(0xFF512D31u),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(5, 1, 5, 1)
         };
-        alarmBadge.Bind(Visual.IsVisibleProperty, new Binding("HasUnseen"));
-        details.Children.Add(alarmBadge);
+        unseenBadge.Bind(Visual.IsVisibleProperty, new Binding("HasUnseen"));
+        details.Children.Add(unseenBadge);
 
-        var alarmCount = new TextBlock();
-        alarmCount.Bind(TextBlock.TextProperty, new Binding("UnseenLabel"));
-        alarmCount.Foreground = new ImmutableSolidColorBrush(0xFFFF8984u);
-        alarmCount.FontSize = 11;
-        alarmBadge.Child = alarmCount;
+        var unseenCount = new TextBlock();
+        unseenCount.Bind(TextBlock.TextProperty, new Binding("UnseenLabel"));
+        unseenCount.Foreground = new ImmutableSolidColorBrush(0xFFFF8984u);
+        unseenCount.FontSize = 11;
+        unseenBadge.Child = unseenCount;
 
-        var duration = new TextBlock();
-        duration.Bind(TextBlock.TextProperty, new Binding("TotalLabel"));
-        duration.Classes.Add("muted");
-        duration.Classes.Add("small");
-        details.Children.Add(duration);
+        var total = new TextBlock();
+        total.Bind(TextBlock.TextProperty, new Binding("TotalLabel"));
+        total.Classes.Add("muted");
+        total.Classes.Add("small");
+        details.Children.Add(total);
 
         var chevron = new TextBlock
         {

@@ -13,9 +13,9 @@ namespace MelvaLia.Viewer;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_2
+    private static class RecordingTemplates
     {
-        public static object Build_21(IServiceProvider serviceProvider)
+        public static object BuildGroup(IServiceProvider serviceProvider)
         {
             var group = new StackPanel { HorizontalAlignment = HorizontalAlignment.Stretch };
 
@@ -76,12 +76,12 @@ public partial class MainWindow : Window
             var entries = new ItemsControl { HorizontalAlignment = HorizontalAlignment.Stretch };
             scrollViewer.Content = entries;
             entries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
-            entries.ItemTemplate = new FuncDataTemplate<RecordingEntry>((_, _) => (Control)Build_22(serviceProvider));
+            entries.ItemTemplate = new FuncDataTemplate<RecordingEntry>((_, _) => (Control)BuildEntry(serviceProvider));
 
             return group;
         }
 
-        public static object Build_22(IServiceProvider serviceProvider)
+        public static object BuildEntry(IServiceProvider serviceProvider)
         {
             var entry = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
             entry.Classes.Add("recordingEntry");

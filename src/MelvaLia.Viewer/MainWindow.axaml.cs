@@ -31,8 +31,8 @@ public partial class MainWindow : Window
         CameraGrid.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
         CameraGrid.ItemTemplate = CameraCardTemplate;
         IncomingHost.Child = BuildIncomingBanner();
-        RecordingList.ItemTemplate = new FuncDataTemplate<RecordingGroup>((_, _) => (Control)XamlClosure_2.Build_21(null!));
-        AlarmList.ItemTemplate = new FuncDataTemplate<AlarmGroup>((_, _) => BuildRecordingGroup());
+        RecordingList.ItemTemplate = new FuncDataTemplate<RecordingGroup>((_, _) => (Control)RecordingTemplates.BuildGroup(null!));
+        AlarmList.ItemTemplate = new FuncDataTemplate<AlarmGroup>((_, _) => BuildAlarmGroup());
         TalkButton.AddHandler(PointerPressedEvent, (_, e) =>
         {
             if (!e.GetCurrentPoint(TalkButton).Properties.IsLeftButtonPressed)
