@@ -22,17 +22,17 @@ public partial class MainWindow : Window
 
     internal void OnFrame(TimeSpan _)
     {
-      double n = Math.Clamp(clock.Elapsed.TotalMilliseconds / duration, 0, 1);
-      double a = n * n * (3 - 2 * n);
-      double x = from.X + ((to.X - from.X) * a);
-      double y = from.Y + ((to.Y - from.Y) * a);
-      double w = from.Width + ((to.Width - from.Width) * a);
-      double h = from.Height + ((to.Height - from.Height) * a);
+      double progress = Math.Clamp(clock.Elapsed.TotalMilliseconds / duration, 0, 1);
+      double eased = progress * progress * (3 - 2 * progress);
+      double x = from.X + ((to.X - from.X) * eased);
+      double y = from.Y + ((to.Y - from.Y) * eased);
+      double w = from.Width + ((to.Width - from.Width) * eased);
+      double h = from.Height + ((to.Height - from.Height) * eased);
       window.cameraTransform.Matrix = new Matrix(w / from.Width, 0, 0, h / from.Height, x - from.X, y - from.Y);
-      double o = opening ? Math.Clamp((n - 0.35) / 0.65, 0, 1) : 1 - Math.Clamp(n / 0.55, 0, 1);
-      window.FocusedToolbar.Opacity = o;
-      window.FocusedSidebar.Opacity = o;
-      if (n >= 1)
+      double opacity = opening ? Math.Clamp((progress - 0.35) / 0.65, 0, 1) : 1 - Math.Clamp(progress / 0.55, 0, 1);
+      window.FocusedToolbar.Opacity = opacity;
+      window.FocusedSidebar.Opacity = opacity;
+      if (progress >= 1)
       {
         completion.SetResult();
       }
@@ -51,9 +51,9 @@ public partial class MainWindow : Window
 
     internal void OnFrame(TimeSpan _)
     {
-      double n = Math.Clamp(clock.Elapsed.TotalMilliseconds / 220, 0, 1);
-      window.CameraTransitionFrame.Opacity = 1 - n;
-      if (n >= 1)
+      double progress = Math.Clamp(clock.Elapsed.TotalMilliseconds / 220, 0, 1);
+      window.CameraTransitionFrame.Opacity = 1 - progress;
+      if (progress >= 1)
       {
         completion.SetResult();
       }
