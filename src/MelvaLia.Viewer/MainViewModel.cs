@@ -158,7 +158,6 @@ public sealed class MainViewModel : Observable
         {
             await server.SaveGroupsAsync(groups,lifetime.Token);
             await RefreshDevicesAsync(lifetime.Token);
-            return;
         });
         GroupsCommand=new AsyncCommand(async()=>
         {
@@ -537,7 +536,7 @@ public sealed class MainViewModel : Observable
                         running=false;
                         Status="Сервер завершился";
                         foreach(CameraViewModel camera in Cameras)
-                            camera.Update(new(camera.Id,camera.Address,false,false,"Сервер недоступен",null,null,1,"Основная",true,false,null,null));
+                            camera.Update(new(camera.Id,camera.Address,false,false,"Сервер недоступен",null,null,GroupsViewModel.DefaultId,"Основная",true,false,null,null));
                         await audioTask;
                         await server.StopAsync();
                         return;

@@ -206,7 +206,7 @@ public sealed class ServerProcess : IDisposable
         try
         {
             using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, stop.Token);
-            if (!response.IsSuccessStatusCode) { var body = $"Интерком: HTTP {(int)response.StatusCode}. {await response.Content.ReadAsStringAsync(stop.Token)}"; throw new IOException(body); }
+            if (!response.IsSuccessStatusCode) throw new IOException($"Интерком: HTTP {(int)response.StatusCode}. {await response.Content.ReadAsStringAsync(stop.Token)}");
         }
         catch (Exception exception) when (!token.IsCancellationRequested)
         {
