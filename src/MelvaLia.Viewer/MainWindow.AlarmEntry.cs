@@ -12,7 +12,7 @@ namespace MelvaLia.Viewer;
 
 public partial class MainWindow : Avalonia.Controls.Window
 {
-    private static object BuildAlarmEntry(IServiceProvider provider)
+    private static Control BuildAlarmEntry(IServiceProvider provider)
     {
         var button = new Button();
         button.Classes.Add("recordingEntry");

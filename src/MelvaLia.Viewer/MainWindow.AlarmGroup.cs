@@ -125,7 +125,7 @@ public partial class MainWindow : Window
         var alarms = new ItemsControl();
         alarms.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
         alarms.HorizontalAlignment = HorizontalAlignment.Stretch;
-        alarms.ItemTemplate = new FuncDataTemplate<AlarmEntry>((_, _) => (Control)BuildAlarmEntry(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)));
+        alarms.ItemTemplate = new FuncDataTemplate<AlarmEntry>((_, _) => BuildAlarmEntry(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null)));
         scroller.Content = alarms;
 
         return root;

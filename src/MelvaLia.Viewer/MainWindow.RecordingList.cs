@@ -15,7 +15,7 @@ public partial class MainWindow : Window
 {
     private static class RecordingTemplates
     {
-        public static object BuildGroup(IServiceProvider serviceProvider)
+        public static Control BuildGroup(IServiceProvider serviceProvider)
         {
             var group = new StackPanel { HorizontalAlignment = HorizontalAlignment.Stretch };
 
@@ -76,12 +76,12 @@ public partial class MainWindow : Window
             var entries = new ItemsControl { HorizontalAlignment = HorizontalAlignment.Stretch };
             scrollViewer.Content = entries;
             entries.Bind(ItemsControl.ItemsSourceProperty, new Binding("Entries"));
-            entries.ItemTemplate = new FuncDataTemplate<RecordingEntry>((_, _) => (Control)BuildEntry(serviceProvider));
+            entries.ItemTemplate = new FuncDataTemplate<RecordingEntry>((_, _) => BuildEntry(serviceProvider));
 
             return group;
         }
 
-        public static object BuildEntry(IServiceProvider serviceProvider)
+        public static Control BuildEntry(IServiceProvider serviceProvider)
         {
             var entry = new Button { HorizontalAlignment = HorizontalAlignment.Stretch };
             entry.Classes.Add("recordingEntry");

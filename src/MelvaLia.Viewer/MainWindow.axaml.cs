@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         CameraGrid.ItemsPanel = new FuncTemplate<Panel?>(BuildItemsPanel);
         CameraGrid.ItemTemplate = CameraCardTemplate;
         IncomingHost.Child = BuildIncomingBanner();
-        RecordingList.ItemTemplate = new FuncDataTemplate<RecordingGroup>((_, _) => (Control)RecordingTemplates.BuildGroup(null!));
+        RecordingList.ItemTemplate = new FuncDataTemplate<RecordingGroup>((_, _) => RecordingTemplates.BuildGroup(null!));
         AlarmList.ItemTemplate = new FuncDataTemplate<AlarmGroup>((_, _) => BuildAlarmGroup());
         TalkButton.AddHandler(PointerPressedEvent, (_, e) =>
         {
