@@ -532,9 +532,8 @@ public sealed class MainViewModel : Observable
                     Error=exception.Message;
                     if(server.HasExited)
                     {
-                        polling?.Cancel();
+                        polling?.Cancel();groupsAudioCancellation=null;
                         running=false;
-                        UpdateGroupsAudio();
                         Status="Сервер завершился";
                         foreach(CameraViewModel camera in Cameras)
                             camera.Update(new(camera.Id,camera.Address,false,false,"Сервер недоступен",null,null,GroupsViewModel.DefaultId,"Основная",true,false,null,null));
