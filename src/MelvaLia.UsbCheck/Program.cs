@@ -189,9 +189,9 @@ static class SettingsChecks
         FailsIo(() => editor.Save(section, new Dictionary<string, string> { ["value"] = "3" }));
         Require(writes == 2, "После ошибки записи разрешён повтор без чтения.");
         var started = false;
-        var editor2 = new SettingsEditor(_ => started ? throw new IOException("Нет ответа") : [1, 22, 33, 44], (_, _) => started = true, (_, _) => { }, () => { });
-        editor2.Load(section);
-        try { editor2.Save(section, new Dictionary<string, string> { ["value"] = "2" }); throw new InvalidOperationException("Отсутствие readback скрыто."); }
+        var partialEditor = new SettingsEditor(_ => started ? throw new IOException("Нет ответа") : [1, 22, 33, 44], (_, _) => started = true, (_, _) => { }, () => { });
+        partialEditor.Load(section);
+        try { partialEditor.Save(section, new Dictionary<string, string> { ["value"] = "2" }); throw new InvalidOperationException("Отсутствие readback скрыто."); }
         catch (IOException error) { Require(error.Message.Contains("частично"), "После начатой записи потеряно сообщение о возможном частичном результате."); }
     }
 

@@ -386,8 +386,8 @@ public partial class MainWindow : Window
             bool added;
             try { added = await usbConnection.WaitForChangeAsync(usbMonitorStopping.Token); }
             catch (OperationCanceledException) { return; }
-            if (added && DataContext is MainViewModel vm2
-                && !await vm2.PauseAutomaticUsbAsync())
+            if (added && DataContext is MainViewModel pause
+                && !await pause.PauseAutomaticUsbAsync())
             {
                 try { await Task.Delay(2000, usbMonitorStopping.Token); }
                 catch (OperationCanceledException) { return; }
