@@ -305,7 +305,7 @@ public sealed class AlarmsViewModel : Observable, IDisposable
             try
             {
                 await markRead(selected.Id);
-                all = all.Select(a => a.Id == selected.Id ? a with { Seen = true } : a).ToArray();
+                all = all.Select(a => a.Id == entry.Id ? a with { Seen = true } : a).ToArray();
                 signature = "";
                 Update(all, online);
             }
