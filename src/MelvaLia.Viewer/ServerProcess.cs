@@ -90,7 +90,7 @@ public sealed class ServerProcess : IDisposable
                     if (process.HasExited) throw new InvalidOperationException("Сервер завершился. " + LastLog);
                     return;
                 }
-                catch (HttpRequestException)
+                catch (Exception exception) when (exception is HttpRequestException || exception is TaskCanceledException && !ready.Token.IsCancellationRequested)
                 {
                     await Task.Delay(200, ready.Token);
                 }
